@@ -259,7 +259,7 @@ namespace QuateRix.Library
             downloadCancelSource?.Cancel();
         }
         /// <summary>下载完成的文件带 Zone.Identifier（网络来源）标记时，游戏会弹"外来软件"安全警告。</summary>
-        private static void ClearZoneIdentifier(string path)
+        internal static void ClearZoneIdentifier(string path)
         {
             try
             {

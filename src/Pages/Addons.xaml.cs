@@ -1,6 +1,6 @@
 using QuateRix.Library;
 using QuateRix.Modules.Addons;
-using QuateRix.Library.Newton_Main;
+using static QuateRix.Library.Newton_Main;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,10 @@
+namespace QuateRix.Library
+{
+    public enum Addon_State
+    {
+        Unknown,
+        NotInstalled,
+        Installed,
+        UpdateAvailable
+    }
+}
