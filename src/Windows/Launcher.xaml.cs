@@ -388,6 +388,7 @@ namespace QuateRix
         private void InitializeHomeHero()
         {
             heroSubtitle.Text = "一个世界值得再次回归";
+            textBlockServerName.Text = heroServerTitle.Text = Settings.Default.ServerName;
             pageHome.wpArticlesBottom.Visibility = Visibility.Collapsed;
 
             // The flag brackets the programmatic IsChecked assignment. checkBoxHDTextures_Click
@@ -439,7 +440,7 @@ namespace QuateRix
                         {
                             Category = "新闻",
                             Title = article.Headline_EN,
-                            Summary = article.Content_EN,
+                            Summary = ToPlainText(article.Content_EN),
                             PictureUrl = article.PictureUrl
                         })
                         .ToList();
@@ -1002,6 +1003,7 @@ namespace QuateRix
             Game_Handler.RemoveReadOnlyAttribute(path);
             Game_Handler.SetDirectoryPermissions(path);
 
+            gameUpdater.BackupExtraGameFiles();
             if (!gameUpdater.Start())
             {
                 return false;
