@@ -1,0 +1,1 @@
+print("Sample Files loaded")
