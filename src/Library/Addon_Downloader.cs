@@ -237,16 +237,18 @@ namespace QuateRix.Library
                     Logger.Log("Addon_Downloader 失败: " + err.Message);
                 }
 
-                // A failure and a cancel both remove the .part files. Only the message passed to
-                // StoppedEvent differs.
+                // A failure and a cancel both remove the .part files and put back the per-file
+                // backups. Only the message passed to StoppedEvent differs.
                 if (error != null && error != "已取消")
                 {
                     this.DeletePartialFiles(entries);
+                    RestorePerFileBackups(entries);
                     Post(() => this.StoppedEvent?.Invoke(this, error));
                 }
                 else if (error == "已取消")
                 {
                     this.DeletePartialFiles(entries);
+                    RestorePerFileBackups(entries);
                     Post(() => this.StoppedEvent?.Invoke(this, "已取消"));
                 }
                 else
@@ -619,6 +621,15 @@ namespace QuateRix.Library
         private void DeletePartialFiles(List<Download_Entry> entries)
         {
             foreach (Download_Entry entry in entries) DeleteFile(entry.Target + ".part");
+        }
+
+        /// <summary>A per-file download that did not finish puts back the folder that Prepare backed up.</summary>
+        private static void RestorePerFileBackups(List<Download_Entry> entries)
+        {
+            foreach (string addon in entries.Where(entry => !entry.IsArchive).Select(entry => entry.Addon).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                Addon_Handler.RestoreAddonBackup(addon);
+            }
         }
 
         private static void DeleteFile(string path)

@@ -343,7 +343,7 @@ namespace QuateRix.Library
                     return true;
                 }
 
-                if (File.Exists(Path.Combine(gamePath, "CoA64.exe")))
+                if (File.Exists(Path.Combine(gamePath, "ZalbeRen64.exe")))
                 {
                     return false;
                 }
