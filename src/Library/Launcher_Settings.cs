@@ -28,7 +28,6 @@ namespace QuateRix.Library
         public static bool AutoUpdateAddons
         {
             get { return Settings.Default.AutoUpdateAddons; }
-            set { Settings.Default.AutoUpdateAddons = value; }
         }
 
         public static void Save()
