@@ -1,6 +1,8 @@
 using HtmlAgilityPack;
 using QuateRix.Languages;
 using QuateRix.Library;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -26,12 +28,17 @@ namespace QuateRix.Pages
             Visibility = Visibility.Hidden;
         }
 
-        /// <summary>The text of an HTML fragment, with its entities decoded.</summary>
+        /// <summary>The text of an HTML fragment, with its entities decoded and each paragraph, line break and list item on a line of its own.</summary>
         internal static string HtmlToText(string html)
         {
             HtmlDocument document = new HtmlDocument();
             document.LoadHtml(html ?? string.Empty);
-            return HtmlEntity.DeEntitize(document.DocumentNode.InnerText).Trim();
+            foreach (HtmlNode node in document.DocumentNode.Descendants().Where(n => n.Name == "p" || n.Name == "br" || n.Name == "li").ToList())
+            {
+                node.ParentNode.InsertBefore(document.CreateTextNode("\n"), node);
+                node.ParentNode.InsertAfter(document.CreateTextNode("\n"), node);
+            }
+            return Regex.Replace(HtmlEntity.DeEntitize(document.DocumentNode.InnerText), @"\s*\n\s*", "\n").Trim();
         }
     }
 }
