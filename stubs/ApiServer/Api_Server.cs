@@ -96,11 +96,11 @@ namespace Stubs
         {
             HttpListenerResponse response = context.Response;
             string minimumFile = DataPath("min-launcher-version.txt");
-            if (File.Exists(minimumFile)
+            string required = File.Exists(minimumFile) ? File.ReadAllText(minimumFile).Trim() : null;
+            if (required != null
                 && Version.TryParse(context.Request.Headers["X-Launcher-Version"], out Version asked)
-                && asked < Version.Parse(File.ReadAllText(minimumFile).Trim()))
+                && asked < Version.Parse(required))
             {
-                string required = File.ReadAllText(minimumFile).Trim();
                 response.AddHeader("X-Required-Launcher-Version", required);
                 SendText(response, 426, "This launcher version is no longer supported; please update to " + required + ".");
                 return;
