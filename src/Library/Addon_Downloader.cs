@@ -316,11 +316,16 @@ namespace QuateRix.Library
             string partPath = entry.Target + ".part";
             Exception lastError = null;
 
+            long attemptBytes = 0;
             for (int attempt = 1; attempt <= MaxAttempts && !token.IsCancellationRequested; attempt++)
             {
                 try
                 {
                     DeleteFile(partPath);
+                    // Each attempt starts again from byte zero, so the bytes that the failed one
+                    // counted are taken back out.
+                    Interlocked.Add(ref this.pBytesDone, -attemptBytes);
+                    attemptBytes = 0;
 
                     using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, entry.Url))
                     using (CancellationTokenSource stallCts = CancellationTokenSource.CreateLinkedTokenSource(token))
@@ -340,6 +345,7 @@ namespace QuateRix.Library
                             {
                                 await file.WriteAsync(buffer, 0, read, stallCts.Token).ConfigureAwait(false);
                                 Interlocked.Add(ref this.pBytesDone, read);
+                                attemptBytes += read;
                                 stallCts.CancelAfter(StallTimeoutMs); // 收到数据就重置无数据计时器
                                 this.ReportProgress();
                             }
@@ -534,7 +540,9 @@ namespace QuateRix.Library
                     if (slash <= 0) continue;
 
                     string top = name.Substring(0, slash);
-                    if (top == "." || top == "..")
+                    // A ":" is refused here as in ExtractArchive, so a drive name such as "C:"
+                    // never becomes a rooted folder that the rollback would delete.
+                    if (top == "." || top == ".." || top.IndexOf(':') >= 0)
                     {
                         throw new IOException("压缩包内含非法路径：" + name);
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -31,6 +32,9 @@ namespace QuateRix.Library
         };
 
         private static bool initialized;
+
+        // Libraries already loaded from resources, by simple name, so each is loaded only once.
+        private static readonly Dictionary<string, Assembly> loadedAssemblies = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
 
         // Removes half-written or leftover files from an interrupted self-update so the launcher
         // can start cleanly and re-download the update instead of running a partial binary.
@@ -121,10 +125,18 @@ namespace QuateRix.Library
 
                 if (assemblyName.StartsWith("Newtonsoft.Json", StringComparison.OrdinalIgnoreCase) || assemblyName.StartsWith("HtmlAgilityPack", StringComparison.OrdinalIgnoreCase) || assemblyName.StartsWith("WpfAnimatedGif", StringComparison.OrdinalIgnoreCase))
                 {
-                    byte[] bytes = ReadResource(assemblyName + ".dll");
-                    if (bytes != null)
+                    lock (loadedAssemblies)
                     {
-                        return Assembly.Load(bytes);
+                        if (loadedAssemblies.TryGetValue(assemblyName, out Assembly loaded))
+                        {
+                            return loaded;
+                        }
+
+                        byte[] bytes = ReadResource(assemblyName + ".dll");
+                        if (bytes != null)
+                        {
+                            return loadedAssemblies[assemblyName] = Assembly.Load(bytes);
+                        }
                     }
                 }
 

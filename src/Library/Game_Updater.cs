@@ -641,7 +641,7 @@ namespace QuateRix.Library
             return ex is IOException || ex is UnauthorizedAccessException;
         }
 
-        /// <summary>网络层失败（WebException）才算网络问题；异常可能被包装，
+        /// <summary>网络层失败（WebException、HttpRequestException）才算网络问题；异常可能被包装，
         /// 所以判"网络"必须沿 InnerException 链往下找。</summary>
         private static bool IsNetworkFailure(Exception ex)
         {
@@ -649,11 +649,11 @@ namespace QuateRix.Library
             {
                 return false;
             }
-            if (ex is WebException)
+            if (ex is WebException || ex is HttpRequestException)
             {
                 return true;
             }
-            // Wrappers are followed down the InnerException chain. A WebException at any depth
+            // Wrappers are followed down the InnerException chain. Either type at any depth
             // counts as a network failure.
             return ex.InnerException != null && IsNetworkFailure(ex.InnerException);
         }
@@ -661,9 +661,13 @@ namespace QuateRix.Library
         private void RegisterFailedFile(Newton_Main.GameFilesListResponse file, Exception ex)
         {
             string fileName = Path.GetFileName(file.TargetPath);
-            if (!FailedFiles.Contains(fileName))
+            // Parallel workers can fail files at the same time, so both lists change under a lock.
+            lock (FailedFiles)
             {
-                FailedFiles.Add(fileName);
+                if (!FailedFiles.Contains(fileName))
+                {
+                    FailedFiles.Add(fileName);
+                }
             }
 
             // A single non-network failure switches the summary to the "run as administrator"
@@ -675,7 +679,7 @@ namespace QuateRix.Library
 
             Logger.Log($"Failed to write file {file.TargetPath}: {ex.Message}");
             // 这些文件下次更新自动重试。
-            DownloadList.Remove(file);
+            lock (FailedFiles) { DownloadList.Remove(file); }
         }
 
         private void ReportFailedFiles()
@@ -880,7 +884,7 @@ namespace QuateRix.Library
                 if (LooksLikeServerErrorPage(file))
                 {
                     DeletePartialFile(file.TargetPath);
-                    RegisterFailedFile(file, new IOException("服务器返回的是网页（多半是 404 页面），不是文件本身"));
+                    RegisterFailedFile(file, new WebException("服务器返回的是网页（多半是 404 页面），不是文件本身"));
                     return;
                 }
                 // 内容须与清单哈希一致才替换目标文件
@@ -968,7 +972,7 @@ namespace QuateRix.Library
                             int read;
                             try { read = await source.ReadAsync(buffer, 0, buffer.Length, readCts.Token).ConfigureAwait(false); }
                             catch (OperationCanceledException) when (!token.IsCancellationRequested)
-                            { throw new IOException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流"); }
+                            { throw new WebException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流", WebExceptionStatus.Timeout); }
                             if (read <= 0) break;
                             await target.WriteAsync(buffer, 0, read, readCts.Token).ConfigureAwait(false);
                             written += read;
@@ -1036,6 +1040,9 @@ namespace QuateRix.Library
                 {
                     // 已下到的部分留给下一轮用 Range 续传。
                     Logger.Log($"下载失败（第 {attempt} 次）{file.Url}：{ex.Message}；已下 {offset:N0} 字节，稍后续传");
+                    // The bytes this attempt kept in the .part were counted in flight, so they
+                    // join the return value that DownloadSingleFileAsync takes back out.
+                    added += (File.Exists(partPath) ? new FileInfo(partPath).Length : 0) - offset;
                     // Backoff between whole-file attempts is 2 s, then 4 s, then 6 s. The fourth
                     // failure propagates to DownloadSingleFileAsync.
                     await Task.Delay(TimeSpan.FromSeconds(attempt * 2), token).ConfigureAwait(false);
@@ -1125,9 +1132,9 @@ namespace QuateRix.Library
                 Logger.Log($"续传：{file.Name} 复用上次已下好的 {reusedChunks}/{chunkCount} 块（{reusedBytes:N0} 字节），还需下载 {pendingChunks.Count} 块");
             }
 
-            // Reused chunks count as written bytes for the return value. Only their bytes are
-            // added, not their progress, because they never pass through the streaming loop.
-            long added = reusedBytes;
+            // Only chunks downloaded in this call count toward the return value. Reused chunks
+            // never pass through the streaming loop, so inFlightBytes never held their bytes.
+            long added = 0;
             ConcurrentQueue<Exception> errors = new ConcurrentQueue<Exception>();
             List<Task> workers = new List<Task>();
             // 起步 ParallelChunks 个 worker，实测速度过低就补到 MaxChunkWorkers。
@@ -1158,9 +1165,10 @@ namespace QuateRix.Library
             {
                 while (!token.IsCancellationRequested)
                 {
-                    // Stop supervising only when no chunk is queued and every worker has finished.
-                    // A worker that failed returns early and leaves its errors behind.
-                    if (pendingChunks.IsEmpty && !workers.Any(worker => !worker.IsCompleted)) break;
+                    // Stop supervising once every worker has finished and either no chunk is
+                    // queued or a chunk has failed. A worker that failed returns early and leaves
+                    // its errors behind, so queued chunks may then have no worker left.
+                    if ((pendingChunks.IsEmpty || errors.Count > 0) && !workers.Any(worker => !worker.IsCompleted)) break;
 
                     await Task.Delay(TimeSpan.FromSeconds(6), token).ConfigureAwait(false);
                     // Extra workers are never added once a chunk has failed or the worker cap is
@@ -1230,7 +1238,7 @@ namespace QuateRix.Library
                     // The chunks and marker were just removed, so on this call HasChunkFile(…, 0)
                     // is false and legacyChunks is false. That means this recursion happens at
                     // most once.
-                    return await DownloadChunkedAsync(file, partPath, token).ConfigureAwait(false);
+                    return added + await DownloadChunkedAsync(file, partPath, token).ConfigureAwait(false);
                 }
             }
             return added;
@@ -1295,6 +1303,8 @@ namespace QuateRix.Library
                 catch (Exception ex) when (attempt < MaxDownloadAttempts)
                 {
                     Logger.Log($"分块下载失败（第 {attempt} 次）{file.Name} @{start:N0}：{ex.Message}；重试该块");
+                    // The half chunk is thrown away, so its bytes leave the in-flight count too.
+                    Interlocked.Add(ref inFlightBytes, -(File.Exists(chunkPath) ? new FileInfo(chunkPath).Length : 0));
                     TryDeleteFile(chunkPath); // 分块是整体覆盖写，半截文件没有价值
                     // Backoff between chunk attempts is 1 s, then 2 s, then 3 s. The fourth
                     // failure is no longer caught and reaches the chunk worker.
@@ -1339,7 +1349,7 @@ namespace QuateRix.Library
                             int read;
                             try { read = await source.ReadAsync(buffer, 0, buffer.Length, readCts.Token).ConfigureAwait(false); }
                             catch (OperationCanceledException) when (!token.IsCancellationRequested)
-                            { throw new IOException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流"); }
+                            { throw new WebException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流", WebExceptionStatus.Timeout); }
                             if (read <= 0) break;
                             await target.WriteAsync(buffer, 0, read, readCts.Token).ConfigureAwait(false);
                             written += read;
@@ -1597,7 +1607,7 @@ namespace QuateRix.Library
                             int read;
                             try { read = await source.ReadAsync(buffer, 0, toRead, readCts.Token).ConfigureAwait(false); }
                             catch (OperationCanceledException) when (!token.IsCancellationRequested)
-                            { throw new IOException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流"); }
+                            { throw new WebException($"连接 {StallTimeoutMs / 1000} 秒没有数据，判定为断流", WebExceptionStatus.Timeout); }
                             if (read <= 0) break;
                             await target.WriteAsync(buffer, 0, read, readCts.Token).ConfigureAwait(false);
                             written += read;

@@ -8,14 +8,18 @@ namespace QuateRix.Library
 
         /// <summary>
         /// Relative folder, so logs land under the current working directory; each launch writes a
-        /// new file named by its start time.
+        /// new file named by its start time. Where that folder cannot be written, nothing is logged.
         /// </summary>
         static Logger()
         {
             var folderPath = "launcher logs";
-            Directory.CreateDirectory(folderPath);
+            try
+            {
+                Directory.CreateDirectory(folderPath);
 
-            logWriter = File.AppendText(Path.Combine(folderPath, string.Format("{0:yyyy-MM-dd HH-mm-ss} - launcher.log", System.DateTime.Now)));
+                logWriter = File.AppendText(Path.Combine(folderPath, string.Format("{0:yyyy-MM-dd HH-mm-ss} - launcher.log", System.DateTime.Now)));
+            }
+            catch { }
         }
 
         public static void Log(string message)
@@ -34,7 +38,7 @@ namespace QuateRix.Library
 
         public static void Close()
         {
-            logWriter.Close();
+            logWriter?.Close();
         }
     }
 }

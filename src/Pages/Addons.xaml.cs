@@ -23,6 +23,7 @@ namespace QuateRix.Pages
         private bool pReady;
         private bool pInstalling;
         private int pDirectoryCount;
+        private int pReloadGeneration;
 
         private readonly List<Local_Addon> pLocalAddons = new List<Local_Addon>();
         private readonly List<AddonsListResponse> pServerAddons = new List<AddonsListResponse>();
@@ -94,10 +95,12 @@ namespace QuateRix.Pages
         /// <summary>
         /// Rebuilds all cached data: local scan on a worker thread, then the server list, then
         /// per-add-on states, then the views. The caches are cleared first, so a failure partway
-        /// leaves them partly filled.
+        /// leaves them partly filled. A reload that a newer one overtook stops at its next await
+        /// and leaves the caches to the newer one.
         /// </summary>
         private async Task ReloadAsync()
         {
+            int generation = ++pReloadGeneration;
             spLoading.Visibility = Visibility.Visible;
             spDisabled.Visibility = Visibility.Collapsed;
 
@@ -106,12 +109,16 @@ namespace QuateRix.Pages
             pStates.Clear();
 
             List<Local_Addon> locals = await Task.Run(() => Addon_Handler.ScanInstalledAddons());
+            if (generation != pReloadGeneration)
+                return;
             pLocalAddons.AddRange(locals);
             pDirectoryCount = Addon_Handler.CountDirectories(Addon_Handler.GetAddonsRoot());
 
             // FetchServerAddons may return null; the status line then falls back to
             // LastServerAddonsNote or a generic "list unavailable" message.
             List<AddonsListResponse> server = await Addon_Handler.FetchServerAddons();
+            if (generation != pReloadGeneration)
+                return;
 
             if (server != null)
             {
@@ -124,7 +131,10 @@ namespace QuateRix.Pages
             // panel until every state is known.
             foreach (AddonsListResponse addon in pServerAddons)
             {
-                pStates[addon.Name] = await Addon_Handler.GetStateAsync(addon);
+                Addon_State state = await Addon_Handler.GetStateAsync(addon);
+                if (generation != pReloadGeneration)
+                    return;
+                pStates[addon.Name] = state;
             }
 
             spLoading.Visibility = Visibility.Collapsed;

@@ -828,6 +828,9 @@ namespace QuateRix
                 catch (Exception ex)
                 {
                     Error_Handler.Justify(new StackTrace(), null, null, ex);
+                    // The button comes back after a failed start, so the user can try again.
+                    btnPlay.Content = "开始游戏";
+                    btnPlay.IsEnabled = true;
                 }
             }
             else

@@ -21,6 +21,14 @@ namespace QuateRix.Tests
             Assert.False(File.Exists(Path.Combine(folder, "y.old")));
             Assert.Equal(typeof(Newtonsoft.Json.JsonConvert).Assembly.GetName().Name,
                 System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(folder, "Newtonsoft.Json.dll")).Name);
+
+            // The runtime may ask for the same library again, for example from another
+            // referencing assembly; the answer is the same copy each time.
+            System.Reflection.MethodInfo resolve = typeof(Embedded_Files).GetMethod("OnAssemblyResolve", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            object[] request = { null, new ResolveEventArgs("HtmlAgilityPack, Version=1.11.72.0") };
+            object first = resolve.Invoke(null, request);
+            Assert.NotNull(first);
+            Assert.Same(first, resolve.Invoke(null, request));
         }
     }
 }
